@@ -10,6 +10,11 @@ using Microsoft.Win32;
 namespace SQLPlannerSetup
 {
     /// <summary>
+    /// How serious a preflight finding is. Only a Blocker stops setup.
+    /// </summary>
+    public enum PreflightSeverity { Blocker, Warning }
+
+    /// <summary>
     /// One preflight finding. Only Blocker severity stops setup, via Report.
     /// </summary>
     public class PreflightIssue
