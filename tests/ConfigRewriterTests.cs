@@ -7,12 +7,12 @@ namespace SQLPlannerSetup.Tests
 {
     public class ConfigRewriterTests : IDisposable
     {
-        const string ShippedJson =
+        internal const string ShippedJson =
             "{ \"ConnectionStrings\": { \"Db\": \"Server=.\\\\SQL2012EXPRESS;Database=SQLPlanner;uid=sa;Password=PLACEHOLDER_PASSWORD\" },\n" +
             "  \"Jobs\": [ \"E:\\\\MyDotNetProjects\\\\SQLTaskRunConsoleApp\\\\SQLTaskRunConsoleApp\\\\bin\\\\Debug\\\\SQLTaskRunConsoleApp.exe\",\n" +
             "            \"E:\\\\SQLPlannerMon\\\\mssqlplanner\\\\DatabaseManagerReportGenerator\\\\bin\\\\Debug\\\\net10.0\\\\DatabaseManagerReportGenerator.exe\",\n" +
             "            \"E:\\\\SQLPlannerMon\\\\mssqlplanner\\\\BiReportRunner\\\\bin\\\\Debug\\\\net10.0\\\\BiReportRunner.exe\" ] }";
-        const string ShippedConfig =
+        internal const string ShippedConfig =
             "<add connectionString=\"Data Source=DRALADEX-PC\\SQL2012EXPRESS;uid=sa;Password=PLACEHOLDER_PASSWORD\" />\n" +
             "<add key=\"Job\" value=\"E:\\MyDotNetProjects\\SQLTaskRunConsoleApp\\SQLTaskRunConsoleApp\\bin\\Debug\\SQLTaskRunConsoleApp.exe\" />";
 
