@@ -55,8 +55,8 @@ namespace SQLPlannerSetup
                     // Longest first, so the full instance name is replaced before ".\SQL2012EXPRESS".
                     text = ReplaceToken(text, "DRALADEX-PC\\SQL2012EXPRESS", sqlInstance, isJson, ref hits);
                     text = ReplaceToken(text, ".\\SQL2012EXPRESS", sqlInstance, isJson, ref hits);
-                    text = ReplaceCaseInsensitive(text, "uid=sa", "uid=" + sqlUid, ref hits);
-                    text = ReplaceCaseInsensitive(text, "Password=PLACEHOLDER_PASSWORD", "Password=" + sqlPassword, ref hits);
+                    text = ReplaceCaseInsensitive(text, "uid=sa", EscapeValue("uid", sqlUid, isJson), ref hits, true);
+                    text = ReplaceCaseInsensitive(text, "Password=PLACEHOLDER_PASSWORD", EscapeValue("Password", sqlPassword, isJson), ref hits);
 
                     if (t.RewriteExePaths)
                     {
@@ -108,19 +108,30 @@ namespace SQLPlannerSetup
             return ReplaceCaseInsensitive(text, search, replace, ref hits);
         }
 
+        // Writes key=value as a connection string part, quoted where the value holds a ';', a quote
+        // or white space, then escaped for the file: backslashes and quotes in JSON, markup in XML.
+        private static string EscapeValue(string key, string value, bool isJson)
+        {
+            var sb = new System.Text.StringBuilder();
+            System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(sb, key, value);
+            string part = sb.ToString();
+            return isJson ? part.Replace("\\", "\\\\").Replace("\"", "\\\"") : System.Security.SecurityElement.Escape(part);
+        }
+
         /// <summary>
         /// Replaces every occurrence, ignoring case, and adds one to hits per occurrence. For
         /// example, "UID=SA;uid=sa" with "uid=sa" gives 2 hits. An empty search returns the text
-        /// unchanged, because IndexOf would otherwise match at the same index forever.
+        /// unchanged, because IndexOf would otherwise match at the same index forever. With
+        /// wholeValue, only a match that ends a value counts, so "uid=sa" leaves "uid=sales" alone.
         /// </summary>
-        private static string ReplaceCaseInsensitive(string text, string search, string replace, ref int hits)
+        private static string ReplaceCaseInsensitive(string text, string search, string replace, ref int hits, bool wholeValue = false)
         {
             if (string.IsNullOrEmpty(search)) return text;
             var sb = new System.Text.StringBuilder();
             int start = 0;
             while (true)
             {
-                int i = text.IndexOf(search, start, StringComparison.OrdinalIgnoreCase);
+                int i = wholeValue ? IndexOfWholeValue(text, search, start) : text.IndexOf(search, start, StringComparison.OrdinalIgnoreCase);
                 if (i < 0) { sb.Append(text, start, text.Length - start); break; }
                 sb.Append(text, start, i - start).Append(replace);
                 // Scanning resumes after the match, so a replacement that contains the search text
@@ -131,14 +142,29 @@ namespace SQLPlannerSetup
             return sb.ToString();
         }
 
+        // The first match, ignoring case, that is followed by the end of the text, a ';', a quote,
+        // '<' or white space, or -1.
+        private static int IndexOfWholeValue(string text, string search, int start)
+        {
+            int i;
+            while ((i = text.IndexOf(search, start, StringComparison.OrdinalIgnoreCase)) >= 0)
+            {
+                int end = i + search.Length;
+                if (end == text.Length || ";\"'<".IndexOf(text[end]) >= 0 || char.IsWhiteSpace(text[end])) return i;
+                start = i + 1;
+            }
+            return -1;
+        }
+
         // Returns the first shipped placeholder still present in the text, or null.
         private static string FindLeftoverPlaceholder(string text)
         {
             // These are fragments of the placeholders, so even a partly replaced value is
-            // reported.
+            // reported. Only the login is matched as a whole value, as a login such as sales
+            // is not the placeholder.
             string[] telltales = { "SQL2012EXPRESS", "DRALADEX-PC", "uid=sa", "Password=PLACEHOLDER_PASSWORD" };
             foreach (string t in telltales)
-                if (text.IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0) return t;
+                if ((t == "uid=sa" ? IndexOfWholeValue(text, t, 0) : text.IndexOf(t, StringComparison.OrdinalIgnoreCase)) >= 0) return t;
             return null;
         }
 

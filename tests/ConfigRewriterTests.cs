@@ -55,6 +55,34 @@ namespace SQLPlannerSetup.Tests
         }
 
         [Fact]
+        public void Run_QuotesAndEscapesALoginAndPasswordThatHoldSpecialCharacters()
+        {
+            File.WriteAllText(targets[0].Path, ShippedJson);
+            File.WriteAllText(targets[3].Path, ShippedConfig);
+
+            ConfigRewriter.Run(new[] { targets[0], targets[3] }, "HOST", @"dom\app", "p&\"<;x", log.Add);
+
+            Assert.Contains(@"uid=dom\\app;Password='p&\""<;x'""", File.ReadAllText(targets[0].Path));
+            string connection = System.Xml.Linq.XElement.Parse(File.ReadAllText(targets[3].Path).Split('\n')[0]).Attribute("connectionString").Value;
+            var parsed = new System.Data.SqlClient.SqlConnectionStringBuilder(connection);
+            Assert.Equal(@"dom\app", parsed.UserID);
+            Assert.Equal("p&\"<;x", parsed.Password);
+        }
+
+        [Fact]
+        public void Run_LeavesALoginThatBeginsWithSaAsAWhole()
+        {
+            File.WriteAllText(targets[3].Path, ShippedConfig);
+
+            ConfigRewriter.Run(new[] { targets[3] }, "HOST", "sales_app", "pw", log.Add);
+            ConfigRewriter.Run(new[] { targets[3] }, "HOST", "sales_app", "pw", log.Add);
+
+            Assert.Contains("uid=sales_app;Password=pw", File.ReadAllText(targets[3].Path));
+            Assert.Equal("Configured: " + targets[3].Path + " (3 substitution(s)).", log[0]);
+            Assert.StartsWith("WARNING: " + targets[3].Path + " -- nothing was substituted", log[1]);
+        }
+
+        [Fact]
         public void Run_WarnsWhenNothingOrNotEverythingWasReplaced()
         {
             File.WriteAllText(targets[0].Path, "{ \"Db\": \"Server=prod;uid=app\" }");
