@@ -1,10 +1,4 @@
-using System;
-using System.Data.SqlClient;
 using System.IO;
-using System.Security.Principal;
-using System.Windows.Forms;
-
-using Microsoft.Win32;
 
 namespace SQLPlannerSetup
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Security.Principal;
-using System.Windows.Forms;
 
 using Microsoft.Win32;
 
