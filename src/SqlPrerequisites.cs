@@ -142,12 +142,11 @@ namespace SQLPlannerSetup
                 Password = password ?? "",
                 ConnectTimeout = 15
             };
-            string cs = csb.ConnectionString;
             try
             {
-                using (var c = new SqlConnection(cs))
+                using (var conn = new SqlConnection(csb.ConnectionString))
                 {
-                    c.Open();
+                    conn.Open();
                     bool sysadmin = false;
                     int majorVersion = 0;
                     string serverMachine = null, edition = null;
@@ -157,7 +156,7 @@ namespace SQLPlannerSetup
                         "SELECT CAST(ISNULL(IS_SRVROLEMEMBER('sysadmin'),0) AS INT), " +
                         "       CAST(ISNULL(SERVERPROPERTY('ProductMajorVersion'),0) AS INT), " +
                         "       CAST(SERVERPROPERTY('MachineName') AS NVARCHAR(128)), " +
-                        "       CAST(SERVERPROPERTY('Edition') AS NVARCHAR(128))", c))
+                        "       CAST(SERVERPROPERTY('Edition') AS NVARCHAR(128))", conn))
                     {
                         cmd.CommandTimeout = 30;
                         using (SqlDataReader r = cmd.ExecuteReader())
@@ -187,7 +186,7 @@ namespace SQLPlannerSetup
                     // The server opens backupPath itself, so the check only makes sense when that
                     // path is on the server's own machine.
                     if (local && !string.IsNullOrEmpty(backupPath) && File.Exists(backupPath))
-                        CheckBackupCompatibility(c, backupPath, majorVersion, issues);
+                        CheckBackupCompatibility(conn, backupPath, majorVersion, issues);
 
                     // The message treats major version 13 as SQL Server 2016. Version 0, meaning
                     // unknown, is skipped.
